@@ -243,7 +243,7 @@ namespace BelraRio.Media
                 }
                 finally
                 {
-                    Marshal.ReleaseComObject(e);
+                    Helper.COMRelease(e);
                 }
             }
 
@@ -285,7 +285,7 @@ namespace BelraRio.Media
                 bag = null;
                 if (obj != null)
                 {
-                    Marshal.ReleaseComObject(obj); obj = null;                    
+                    Helper.COMRelease(obj); obj = null;                    
                 }
             }
         }        

@@ -4,6 +4,7 @@ using System.Runtime.InteropServices;
 using System.Text;
 using System.Windows;
 using BelraRio.Media.DirectShow;
+using BelraRio.Utilities;
 using System.Security;
 using System.Runtime.ConstrainedExecution;
 

@@ -1,6 +1,7 @@
 namespace BelraRio.Media
 {
     using BelraRio.Media.DirectShow;
+    using BelraRio.Utilities;
     using System;
     using System.Drawing;
     using System.Windows.Media;

@@ -4,6 +4,7 @@ using System.Drawing.Imaging;
 using System.Runtime.InteropServices;
 using System.Runtime.ConstrainedExecution;
 using System.Security;
+using BelraRio.Utilities;
 
 namespace BelraRio.Media.DirectShow
 {
@@ -90,7 +91,7 @@ namespace BelraRio.Media.DirectShow
             {
                 // This runs even when a COM call throws, so the runtime reference to each sample
                 // is dropped on every call.
-                Marshal.ReleaseComObject(sample);
+                Helper.COMRelease(sample);
             }
 
             return 0;
