@@ -370,12 +370,13 @@ namespace BelraRio.Media.DirectShow
     /// </summary>
     internal class CameraFilter : SourceFilter
     {
-        private readonly byte[] frame;
+        private readonly int frameSize;
+        private byte[] frame;
 
         public CameraFilter(int width, int height)
             : base(new CameraPin(width, height))
         {
-            frame = new byte[width * height * 3];
+            frameSize = width * height * 3;
         }
 
         public override long Duration
@@ -383,8 +384,14 @@ namespace BelraRio.Media.DirectShow
             get { return 1000000; }
         }
 
+        /// <summary>
+        /// The frame is allocated on the first one, so that a filter made only to be listed or
+        /// asked for its class id stays small.
+        /// </summary>
         public override bool Produce(long n)
         {
+            if (frame == null)
+                frame = new byte[frameSize];
             for (int i = 0; i < frame.Length; i++)
                 frame[i] = (byte)(n + i / 3);
             return Send(n, frame, MediaType.Video);
