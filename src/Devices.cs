@@ -56,6 +56,18 @@ namespace BelraRio.Media
 
             return null;
         }
+
+        /// <summary>
+        /// Takes the devices' filters out of the graph, which frees them to join another graph.
+        /// </summary>
+        internal static void RemoveFilters(IGraphBuilder graph, params FilterDevice[] devices)
+        {
+            foreach (FilterDevice device in devices)
+            {
+                if (device != null)
+                    graph.RemoveFilter(device.Filter);
+            }
+        }
     }
 
     public class VideoDevice : FilterDevice

@@ -80,7 +80,7 @@ namespace BelraRio.Media
                 resultImage = Image.FromHbitmap(hBitmap);//設置橋接內影象    
                 if (drawCursor)
                 {
-                    DrawCursor(resultImage);
+                    DrawCursor(resultImage, x, y);
                 }
                  //刪除內存DC    
                 Win32.DeleteDC(dstHdc);
@@ -93,6 +93,8 @@ namespace BelraRio.Media
             }
             else
             {
+                Win32.DeleteDC(dstHdc);
+                Win32.ReleaseDC(Win32.GetDesktopWindow(), srcHdc);
                 return resultImage;
             }
         }
@@ -103,7 +105,9 @@ namespace BelraRio.Media
         /// 在指定橋接內畫與桌面光標相同的光標    
         /// </summary>    
         /// <param name="bmp">桌面截圖橋接</param>
-        private static void DrawCursor(Bitmap bmp)
+        /// <param name="x">The screen x of the image's left edge.</param>
+        /// <param name="y">The screen y of the image's top edge.</param>
+        private static void DrawCursor(Bitmap bmp, int x, int y)
         {
             //獲取光標形狀    
             Win32.CURSORINFO pci;
@@ -123,9 +127,9 @@ namespace BelraRio.Media
                     {
                         using (Graphics g = Graphics.FromImage(bmp))
                         {
-                            // The position comes from GetCursorInfo in screen coordinates and is
-                            // drawn as the top-left corner of the cursor image.
-                            g.DrawImage(cursorBmp, new Point(pci.curPos.x, pci.curPos.y));
+                            // The position comes from GetCursorInfo in screen coordinates; less the
+                            // image's origin, it is drawn as the top-left corner of the cursor image.
+                            g.DrawImage(cursorBmp, new Point(pci.curPos.x - x, pci.curPos.y - y));
                         }
                     }
                 }

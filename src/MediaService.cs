@@ -83,8 +83,9 @@ namespace BelraRio.Media
             this.CacheCability = 1;
             this.videoClips = new List<VideoClip>(1);
             this.audioClips = new List<AudioClip>(1);
-            // Each Start makes a new Vidicon. Devices are matched by name only; the ID held in the
-            // config is not used.
+            // Each Start stops the recording of an earlier one and makes a new Vidicon. Devices are
+            // matched by name only; the ID held in the config is not used.
+            Stop();
             vidicon = new Vidicon();
             {
                 DeviceConfig<AudioFormat> audio = Config.Audio;

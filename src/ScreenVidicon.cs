@@ -47,6 +47,13 @@ namespace BelraRio.Media
 
         public virtual void Start()
         {
+            // The graph of an earlier Start gives up the devices, so that the new graph can take
+            // them, and is released.
+            if (this.graphBuilder != null)
+            {
+                FilterDevice.RemoveFilters(this.graphBuilder, AudioSource, VideoCompressor, AudioCompressor);
+                Helper.COMRelease(this.graphBuilder);
+            }
             this.graphBuilder = (IGraphBuilder)new FilterGraph();
             this.captureGraphBuilder = (ICaptureGraphBuilder2)new CaptureGraphBuilder2();
 
@@ -114,8 +121,8 @@ namespace BelraRio.Media
         }
 
         /// <summary>
-        /// Only Dispose releases the graph itself. push is not cleared here, so Dispose may dispose
-        /// it again, which its disposed flag tolerates.
+        /// Only Dispose, or the next Start, releases the graph itself. push is not cleared here, so
+        /// Dispose may dispose it again, which its disposed flag tolerates.
         /// </summary>
         public void Stop()
         {

@@ -61,6 +61,18 @@ namespace BelraRio.Media
             Helper.ThrowIf(isStarted, SR.Get("Error.AlreadyStarted"));
             isStarted = true;
 
+            // The graph of an earlier Start gives up the devices, so that the new graph can take
+            // them, and is released with its grabbers.
+            if (this.graphBuilder != null)
+            {
+                FilterDevice.RemoveFilters(this.graphBuilder, VideoSource, AudioSource, VideoCompressor, AudioCompressor);
+                Helper.COMRelease(this.graphBuilder);
+                Helper.COMRelease(this.videoGrabber);
+                Helper.COMRelease(this.audioGrabber);
+                this.videoGrabber = null;
+                this.audioGrabber = null;
+            }
+
             try
             {
                 this.graphBuilder = (IGraphBuilder)new FilterGraph();
@@ -123,6 +135,9 @@ namespace BelraRio.Media
 
                         Helper.COMRelease(this.videoGrabber);
                         this.videoGrabber = null;
+
+                        Helper.COMRelease(this.audioGrabber);
+                        this.audioGrabber = null;
                     }
                 }
 

@@ -266,6 +266,11 @@ namespace BelraRio.Media.DirectShow
 
         public StubFilter Next { get; private set; }
 
+        /// <summary>
+        /// The graph the filter is in; it can be in one graph at a time.
+        /// </summary>
+        public FilterGraph Graph { get; set; }
+
         public void ConnectTo(StubFilter target)
         {
             Next = target;
@@ -514,13 +519,13 @@ namespace BelraRio.Media.DirectShow
         public IPEBImageSampleCB Callback { get; private set; }
 
         /// <summary>
-        /// Takes a 40-byte header, once; ImageSize is not read.
+        /// Takes a 40-byte header with a positive ImageSize, the size of each sample, once.
         /// </summary>
         public int SetMediaTypeFromBitmap(ref BitmapInfoHeader bmi, long frameDuration)
         {
-            if (bmi.Size != 40 || FrameDuration != 0)
+            if (bmi.Size != 40 || bmi.ImageSize <= 0 || FrameDuration != 0)
                 return HResult.E_FAIL;
-            SampleSize = bmi.Width * Math.Abs(bmi.Height) * bmi.BitCount / 8;
+            SampleSize = bmi.ImageSize;
             FrameDuration = frameDuration;
             return HResult.S_OK;
         }
@@ -723,8 +728,26 @@ namespace BelraRio.Media.DirectShow
 
         public int AddFilter(IBaseFilter filter, string name)
         {
+            StubFilter stub = (StubFilter)filter;
             lock (sync)
-                filters.Add((StubFilter)filter);
+            {
+                if (stub.Graph != null)
+                    return HResult.E_FAIL;
+                stub.Graph = this;
+                filters.Add(stub);
+            }
+            return HResult.S_OK;
+        }
+
+        public int RemoveFilter(IBaseFilter filter)
+        {
+            StubFilter stub = (StubFilter)filter;
+            lock (sync)
+            {
+                if (!filters.Remove(stub))
+                    return HResult.E_FAIL;
+                stub.Graph = null;
+            }
             return HResult.S_OK;
         }
 

@@ -122,6 +122,22 @@ namespace BelraRio.Media.Tests
         }
 
         [Fact]
+        public void VidiconStartsAgainAfterStopWithTheSameCamera()
+        {
+            var frames = new List<VideoClip>();
+            using (Vidicon vidicon = new Vidicon { VideoSource = VideoDevice.GetDevice("Integrated Camera"), OutputFileName = file })
+            {
+                vidicon.VideoCaptured += (sender, e) => { lock (frames) frames.Add(e.Clip); };
+                vidicon.Start();
+                vidicon.Stop();
+                frames.Clear();
+                vidicon.Start();
+                WaitFor(() => frames.Count > 0);
+                vidicon.Stop();
+            }
+        }
+
+        [Fact]
         public void StartRefusesMissingConfigAndEmptyOutputFile()
         {
             using (IMediaService service = LoadMediaService())
@@ -181,11 +197,12 @@ namespace BelraRio.Media.Tests
         }
 
         [Fact]
-        public void ScreenRecordingWritesNothingWhilePaused()
+        public void ScreenRecordingWritesNothingWhilePausedAndStartsAgainAfterStop()
         {
             ScreenVidicon vidicon = new ScreenVidicon();
             vidicon.Rect = new Rectangle(0, 0, 64, 48);
             vidicon.OutputFileName = file;
+            vidicon.VideoCompressor = VideoCompressor.GetDevice("Microsoft Video 1");
             vidicon.Start();
             WaitFor(() => File.Exists(file) && new FileInfo(file).Length > 0);
             vidicon.Pause();
@@ -195,6 +212,9 @@ namespace BelraRio.Media.Tests
             Assert.Equal(paused, new FileInfo(file).Length);
             vidicon.Resume();
             WaitFor(() => new FileInfo(file).Length > paused);
+            vidicon.Stop();
+            vidicon.Start();
+            WaitFor(() => new FileInfo(file).Length > 0);
             vidicon.Stop();
             vidicon.Dispose();
         }

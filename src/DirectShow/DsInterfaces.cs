@@ -14,6 +14,9 @@ namespace BelraRio.Media.DirectShow
     {
         [PreserveSig]
         int AddFilter([In] IBaseFilter filter, [In, MarshalAs(UnmanagedType.LPWStr)] string name);
+
+        [PreserveSig]
+        int RemoveFilter([In] IBaseFilter filter);
     }
 
     [ComImport, Guid("56a868b1-0ad4-11ce-b03a-0020af0ba770"), InterfaceType(ComInterfaceType.InterfaceIsDual)]

@@ -109,7 +109,7 @@ namespace BelraRio.Media.DirectShow
             bmi.Planes = 1;
             bmi.BitCount = 32;
             bmi.Compression = 0;
-            bmi.ImageSize = bmi.BitCount / 8 * bmi.Width * bmi.Height;
+            bmi.ImageSize = bmi.BitCount / 8 * bmi.Width * Rect.Height;
             bmi.XPelsPerMeter = 0;
             bmi.YPelsPerMeter = 0;
             bmi.ClrUsed = 0;
