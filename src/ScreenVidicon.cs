@@ -63,8 +63,8 @@ namespace BelraRio.Media
                 IPin srcPin = GetUnconnectedPin((IBaseFilter)this.src, PinDirection.Output);
                 IPEBImageSampleConfig cfg = (IPEBImageSampleConfig)srcPin;
 
-                this.push = new ScreebCaptureSource();
-                // This replaces the full-screen default set by ScreebCaptureSource, so Rect must
+                this.push = new ScreenCaptureSource();
+                // This replaces the full-screen default set by ScreenCaptureSource, so Rect must
                 // be set before Start.
                 this.push.Rect = this.Rect;
                 // The pin must know its format before RenderStream negotiates connections. The
@@ -161,7 +161,7 @@ namespace BelraRio.Media
         #region Private Data Members
         private IGraphBuilder graphBuilder = null;
         private PEBImageSourceFilter src = null;
-        private ScreebCaptureSource push = null;
+        private ScreenCaptureSource push = null;
         private ICaptureGraphBuilder2 captureGraphBuilder = null;
         #endregion
 

@@ -12,7 +12,7 @@ namespace BelraRio.Media.DirectShow
     /// Supplies frames for the image source filter. Each callback fills one sample with a 32-bit
     /// capture of Rect and stamps its time.
     /// </summary>
-    internal class ScreebCaptureSource : IPEBImageSampleCB, IDisposable
+    internal class ScreenCaptureSource : IPEBImageSampleCB, IDisposable
     {
         #region Constant and Data Members
         protected const long UNIT = 60000000;
@@ -25,7 +25,7 @@ namespace BelraRio.Media.DirectShow
         #endregion
 
         #region Constructors and Destructor
-        public ScreebCaptureSource()
+        public ScreenCaptureSource()
         {
             // Frame duration in 100-nanosecond units: 1,250,000 × 100 ns = 0.125 s, so 8 frames
             // per second.
