@@ -17,7 +17,7 @@ namespace BelraRio.Media.DirectShow
         #region Constant and Data Members
         protected const long UNIT = 60000000;
         protected int frameNumber = 0;
-        private long FPS;
+        private long frameDuration;
 
         private const int BPP = 24;
         private int screenWidth;
@@ -29,7 +29,7 @@ namespace BelraRio.Media.DirectShow
         {
             // Frame duration in 100-nanosecond units: 1,250,000 × 100 ns = 0.125 s, so 8 frames
             // per second.
-            FPS = 1250000;
+            frameDuration = 1250000;
 
             //全螢幕範圍
             screenWidth = Win32.GetSystemMetrics(0);
@@ -58,8 +58,8 @@ namespace BelraRio.Media.DirectShow
 
                     // Frame 3 runs from 3,750,000 to 5,000,000, so consecutive frames neither
                     // overlap nor leave gaps.
-                    DsLong rtStart = new DsLong(frameNumber * FPS);
-                    DsLong rtEnd = rtStart + FPS;
+                    DsLong rtStart = new DsLong(frameNumber * frameDuration);
+                    DsLong rtEnd = rtStart + frameDuration;
                     Helper.COMThrow(sample.SetTime(rtStart, rtEnd));
 
                     int size = 0;
@@ -115,7 +115,7 @@ namespace BelraRio.Media.DirectShow
             bmi.ClrUsed = 0;
             bmi.ClrImportant = 0;
 
-            int value = psc.SetMediaTypeFromBitmap(ref bmi, FPS);
+            int value = psc.SetMediaTypeFromBitmap(ref bmi, frameDuration);
             Helper.COMThrow(value);
         }
 
@@ -126,7 +126,7 @@ namespace BelraRio.Media.DirectShow
         }
         #endregion
 
-        #region Public Methods
+        #region Private Methods
 
         private bool disposed = false;
 
