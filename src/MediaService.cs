@@ -275,9 +275,7 @@ namespace BelraRio.Media
                 mon.GetClassID(out id);
 
                 // A FriendlyName that is not a string leaves Name null.
-                var name = comObj as string;
-
-                return new MediaDevice(id, name);
+                return new MediaDevice(id, comObj as string);
             }
             finally
             {

@@ -245,8 +245,7 @@ namespace BelraRio.Media
         public static Rect? WindowInfoFromPoint(double x, double y, out IntPtr handle)
         {
             // Convert.ToInt32 rounds halves to even: 2.5 becomes 2 and 3.5 becomes 4.
-            Win32.POINT tmpPoint = new Win32.POINT(Convert.ToInt32(x), Convert.ToInt32(y));
-            handle = Win32.WindowFromPoint(tmpPoint);
+            handle = Win32.WindowFromPoint(new Win32.POINT(Convert.ToInt32(x), Convert.ToInt32(y)));
             if (handle != IntPtr.Zero)
             {
                 Win32.WINDOWINFO info = new Win32.WINDOWINFO();
@@ -256,8 +255,7 @@ namespace BelraRio.Media
                     Win32.RECT r = info.rcWindow;
                     // Width and height come from the edges: left 100 and right 900 give a width of
                     // 800.
-                    Rect wndRect = new Rect(r.left, r.top, r.right - r.left, r.bottom - r.top);
-                    return wndRect;
+                    return new Rect(r.left, r.top, r.right - r.left, r.bottom - r.top);
                 }
             }
 

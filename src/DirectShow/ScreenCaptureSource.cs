@@ -115,8 +115,7 @@ namespace BelraRio.Media.DirectShow
             bmi.ClrUsed = 0;
             bmi.ClrImportant = 0;
 
-            int value = psc.SetMediaTypeFromBitmap(ref bmi, frameDuration);
-            Helper.COMThrow(value);
+            Helper.COMThrow(psc.SetMediaTypeFromBitmap(ref bmi, frameDuration));
         }
 
         public void Dispose()
