@@ -66,11 +66,7 @@ namespace BelraRio.Media
             if (this.graphBuilder != null)
             {
                 FilterDevice.RemoveFilters(this.graphBuilder, VideoSource, AudioSource, VideoCompressor, AudioCompressor);
-                Helper.COMRelease(this.graphBuilder);
-                Helper.COMRelease(this.videoGrabber);
-                Helper.COMRelease(this.audioGrabber);
-                this.videoGrabber = null;
-                this.audioGrabber = null;
+                ReleaseGraph();
             }
 
             try
@@ -130,19 +126,27 @@ namespace BelraRio.Media
                 {
                     if (this.graphBuilder != null)
                     {
-                        Helper.COMRelease(this.graphBuilder);
-                        this.graphBuilder = null;
-
-                        Helper.COMRelease(this.videoGrabber);
-                        this.videoGrabber = null;
-
-                        Helper.COMRelease(this.audioGrabber);
-                        this.audioGrabber = null;
+                        ReleaseGraph();
                     }
                 }
 
                 disposed = true;
             }
+        }
+
+        /// <summary>
+        /// Releases the graph that Start built, with its grabbers; Start and Dispose both use it.
+        /// </summary>
+        private void ReleaseGraph()
+        {
+            Helper.COMRelease(this.graphBuilder);
+            this.graphBuilder = null;
+
+            Helper.COMRelease(this.videoGrabber);
+            this.videoGrabber = null;
+
+            Helper.COMRelease(this.audioGrabber);
+            this.audioGrabber = null;
         }
 
         private void ConnectVideo(IBaseFilter mux)
